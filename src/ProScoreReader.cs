@@ -254,7 +254,7 @@ internal sealed class ProScoreReader
 
     // SHA-256: never C#'s process-randomized string.GetHashCode, because these IDs are
     // persisted across separate Publisher launches.
-    private static string PublicId(string sourceId, string number) =>
+    internal static string PublicId(string sourceId, string number) =>
         Convert.ToHexString(System.Security.Cryptography.SHA256
             .HashData(Encoding.UTF8.GetBytes(sourceId + "/1/" + number)))[..24].ToLowerInvariant();
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -192,11 +193,11 @@ internal sealed class PublisherClient : IDisposable
         {
             HttpStatusCode.Conflict => "The meet or address conflicts with an existing registration. Check the meet and retry with the original saved access.",
             HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden => "The service rejected this meet's credentials.",
-            HttpStatusCode.BadRequest or HttpStatusCode.UnprocessableEntity => "The service rejected the submitted meet details.",
+            HttpStatusCode.BadRequest or (HttpStatusCode)422 => "The service rejected the submitted meet details.",
             _ => "The service could not finish this operation. Try again."
         };
         // The status code is kept on the exception so callers can tell the failure kinds apart.
-        throw new HttpRequestException(action, null, response.StatusCode);
+        throw new HttpStatusRequestException(action, null, response.StatusCode);
     }
 
     public void Dispose() => http.Dispose();
@@ -322,6 +323,128 @@ internal sealed class PublisherClient : IDisposable
                 gymnast => gymnast["id"]!.GetValue<string>(),
                 gymnast => gymnast["scores"]!.AsObject(),
                 StringComparer.Ordinal);
+    }
+
+    public async Task<int> ResubmitAsync(string? sessionId)
+    {
+        using var lease = store.Acquire();
+        var receipt = store.Load()?.Receipt
+            ?? throw new InvalidOperationException("Publish this meet first.");
+        var writer = await ClaimWriterAsync(receipt, sessionId, CancellationToken.None);
+        // A ProScore meet reads its saved scores from ProScore, a fixture from its --input file.
+        var saved = ReadRegisteredScores is null
+            ? await ReadFixtureScoresAsync(sessionId)
+            : await ReadRegisteredScores(sessionId!);
+        // Only gymnasts that the service published can take a score; the rest are not sent.
+        var published = RosterIds(writer);
+        var changes = saved.Where(pair => published.Contains(pair.Key))
+            .Select(pair => new ScoreChange(pair.Key, pair.Value)).ToArray();
+        await WriteScoresAsync(receipt, writer, writer.Revision, sessionId, changes, null, null, null, CancellationToken.None);
+        return changes.Length;
+    }
+
+    public async Task RunLiveAsync(ProScoreMeet meet, Action<string> report, CancellationToken token, string? sessionId = null)
+    {
+        var receipt = ReadLocal()?.Receipt
+            ?? throw new InvalidOperationException("Publish this meet first.");
+        if (meet.SourceId != sourceId)
+            throw new InvalidDataException("The selected meet changed. Select it again.");
+        var writer = await ClaimWriterAsync(receipt, sessionId, token);
+        var revision = writer.Revision;
+        var published = RosterIds(writer);
+        using var queue = new ProScoreReader.LiveQueue(meet);
+        var cursor = await queue.WatermarkAsync(token);
+        var roster = await queue.RosterAsync(token);
+
+        // Eligible athletes of the chosen session that the service has not published yet are
+        // late entries; they are read and sent in batches of at most 100 numbers.
+        async Task AddLateEntriesAsync()
+        {
+            var late = roster.Eligible.Where(pair => !published.Contains(pair.Key) &&
+                    (sessionId is null || roster.Details[pair.Key].SessionId == sessionId))
+                .Select(pair => pair.Value).ToArray();
+            for (var start = 0; start < late.Length; start += 100)
+            {
+                var additions = await queue.ReadAdditionsAsync(late.Skip(start).Take(100).ToArray(), token);
+                if (additions.Gymnasts.Length == 0) continue;
+                revision = await WriteScoresAsync(receipt, writer, revision, sessionId, [], additions.Gymnasts,
+                    additions.Sessions, null, token);
+                foreach (var gymnast in additions.Gymnasts) published.Add(gymnast["id"]!.GetValue<string>());
+                report($"{additions.Gymnasts.Length} late {(additions.Gymnasts.Length == 1 ? "entry" : "entries")} added");
+            }
+        }
+
+        await AddLateEntriesAsync();
+        // The scores as they are now go first, with the board through the starting cursor.
+        var uploaded = (await queue.ScoresAsync(null, token, sessionId))
+            .Where(pair => published.Contains(pair.Key))
+            .ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal);
+        var board = await queue.LatestBoardAsync([1, 2, 3, 4], cursor, sessionId, uploaded, roster.Details, token);
+        revision = await WriteScoresAsync(receipt, writer, revision, sessionId,
+            uploaded.Select(pair => new ScoreChange(pair.Key, pair.Value)).ToArray(), null, null, board, token);
+        report($"{uploaded.Count} current {(uploaded.Count == 1 ? "score" : "scores")} sent");
+        while (true)
+        {
+            token.ThrowIfCancellationRequested();
+            var page = await queue.PollAsync(cursor, token);
+            if (page.Count == 0)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(3), token);
+                continue;
+            }
+            cursor = page.LastId;
+            // A number that is neither eligible nor excluded is new to the roster: read it again.
+            if (page.Numbers.Any(number => !roster.Eligible.ContainsValue(number) && !roster.Excluded.Contains(
+                    ProScoreReader.PublicId(meet.SourceId, number.ToString(CultureInfo.InvariantCulture)))))
+            {
+                roster = await queue.RosterAsync(token);
+                await AddLateEntriesAsync();
+            }
+            var numbers = roster.Eligible.Where(pair => published.Contains(pair.Key) &&
+                page.Numbers.Contains(pair.Value)).Select(pair => pair.Value).ToArray();
+            var changes = (await queue.ScoresAsync(numbers, token, sessionId))
+                .Where(pair => published.Contains(pair.Key) &&
+                    !(uploaded.TryGetValue(pair.Key, out var sent) && JsonNode.DeepEquals(sent, pair.Value)))
+                .Select(pair => new ScoreChange(pair.Key, pair.Value)).ToArray();
+            if (changes.Length == 0) continue;
+            foreach (var change in changes) uploaded[change.GymnastId] = change.Scores;
+            board = await queue.LatestBoardAsync(page.Events, page.LastId, sessionId, uploaded, roster.Details, token);
+            revision = await WriteScoresAsync(receipt, writer, revision, sessionId, changes, null, null, board, token);
+            report($"{changes.Length} {(changes.Length == 1 ? "score" : "scores")} sent");
+        }
+    }
+
+    private static HashSet<string> RosterIds(LiveWriter writer) =>
+        (writer.WriterRoster ?? []).OfType<JsonObject>().Select(row => (string?)row["id"])
+            .OfType<string>().ToHashSet(StringComparer.Ordinal);
+
+    private async Task<LiveWriter> ClaimWriterAsync(MeetReceipt receipt, string? sessionId, CancellationToken token)
+    {
+        // A new writer ends the meet's earlier one, on this PC or another.
+        using var request = new HttpRequestMessage(HttpMethod.Post,
+            $"api/v1/meets/{Uri.EscapeDataString(receipt.MeetId)}/writer");
+        request.Headers.Authorization = new AuthenticationHeaderValue("Basic",
+            Convert.ToBase64String(Encoding.UTF8.GetBytes($"{receipt.MeetId}:{receipt.PublishingPassword}")));
+        request.Content = JsonContent.Create(new { sessionId });
+        using var response = await http.SendAsync(request, token);
+        CheckResubmitStatus(response);
+        return await response.Content.ReadFromJsonAsync<LiveWriter>(RegistrationStore.Json)
+            ?? throw new InvalidDataException("The service did not grant score updates for this meet.");
+    }
+
+    private async Task<int> WriteScoresAsync(MeetReceipt receipt, LiveWriter writer, int revision,
+        string? sessionId, ScoreChange[] changes, JsonObject[]? gymnasts, JsonObject[]? sessions,
+        JsonObject? board, CancellationToken token)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post,
+            $"api/v1/meets/{Uri.EscapeDataString(receipt.MeetId)}/scores");
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", writer.WriterToken);
+        request.Content = JsonContent.Create(new { revision, sessionId, changes, gymnasts, sessions, board });
+        using var response = await http.SendAsync(request, token);
+        CheckResubmitStatus(response);
+        var ack = await response.Content.ReadFromJsonAsync<WriteAck>(RegistrationStore.Json)
+            ?? throw new InvalidDataException("The service did not confirm the scores.");
+        return ack.Revision;
     }
 
     private static void CheckResubmitStatus(HttpResponseMessage response)

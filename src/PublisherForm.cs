@@ -612,9 +612,10 @@ internal sealed class PublisherForm : Form
         button.TextImageRelation = TextImageRelation.ImageBeforeText;
         void DrawIcon(object? sender, EventArgs args)
         {
-            // The glyph is sized at 20 logical pixels scaled to the button's DPI. At 144 DPI that
-            // is 30 px, with a 24 px font.
-            var size = (int)Math.Round(20.0 * button.DeviceDpi / 96.0);
+            // The glyph is sized at 20 logical pixels scaled to the DPI of the button's display. At
+            // 144 DPI that is 30 px, with a 24 px font.
+            using var screen = button.CreateGraphics();
+            var size = (int)Math.Round(20.0 * screen.DpiX / 96.0);
             var image = new Bitmap(size, size);
             using var graphics = Graphics.FromImage(image);
             graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
@@ -628,10 +629,8 @@ internal sealed class PublisherForm : Form
             button.Image = image;
             previous?.Dispose();
         }
-        // The icon is redrawn when the handle is first created and after each DPI change, so it
-        // stays sharp on every monitor.
+        // The icon is drawn when the handle is created, at the DPI of the display it opens on.
         button.HandleCreated += DrawIcon;
-        button.DpiChangedAfterParent += DrawIcon;
         button.Disposed += (_, _) => button.Image?.Dispose();
         return button;
     }
@@ -666,7 +665,7 @@ internal sealed class PublisherForm : Form
 
     void ArrangeBody()
     {
-        int Px(int logical) => (int)Math.Round(logical * DeviceDpi / 96.0);
+        int Px(int logical) => (int)Math.Round(logical * CurrentAutoScaleDimensions.Width / 96.0);
         // A zero-size viewport, as when minimized, would wrongly switch to the stacked layout.
         if (viewport.ClientSize.Width <= 0 || viewport.ClientSize.Height <= 0) return;
         // The threshold is 950 logical pixels, which is 1425 px at 144 DPI. Below it the two cards
@@ -722,7 +721,7 @@ internal sealed class PublisherForm : Form
         saveQr.Enabled = printFlyer.Enabled = !busy && receipt is not null;
         tips.SetToolTip(buttonHosts[saveQr], receipt is null ? "Publish meet information first to create the results QR code." : tips.GetToolTip(saveQr));
         tips.SetToolTip(buttonHosts[printFlyer], receipt is null ? "Publish meet information first to create the results flyer." : tips.GetToolTip(printFlyer));
-        meetId.Text = receipt?.MeetId ?? ""; meetId.PlaceholderText = "Assigned on first publish";
+        meetId.Text = receipt?.MeetId ?? "Assigned on first publish";
         publicPage.Text = receipt?.PublicUrl ?? "Available after first publish";
         // All these controls share one rule: a receipt is present and nothing is busy.
         var activated = edit.Enabled = reveal.Enabled = copy.Enabled = copyId.Enabled = !busy && receipt is not null; publicPage.Enabled = activated;

@@ -355,6 +355,7 @@ internal sealed class PublisherClient : IDisposable
         using var queue = new ProScoreReader.LiveQueue(meet);
         var cursor = await queue.WatermarkAsync(token);
         var roster = await queue.RosterAsync(token);
+        var uploaded = new Dictionary<string, JsonObject>(StringComparer.Ordinal);
 
         // Eligible athletes of the chosen session that the service has not published yet are
         // late entries; they are read and sent in batches of at most 100 numbers.
@@ -369,16 +370,19 @@ internal sealed class PublisherClient : IDisposable
                 if (additions.Gymnasts.Length == 0) continue;
                 revision = await WriteScoresAsync(receipt, writer, revision, sessionId, [], additions.Gymnasts,
                     additions.Sessions, null, token);
-                foreach (var gymnast in additions.Gymnasts) published.Add(gymnast["id"]!.GetValue<string>());
+                foreach (var gymnast in additions.Gymnasts)
+                {
+                    published.Add(gymnast["id"]!.GetValue<string>());
+                    uploaded[gymnast["id"]!.GetValue<string>()] = gymnast["scores"]!.AsObject();
+                }
                 report($"{additions.Gymnasts.Length} late {(additions.Gymnasts.Length == 1 ? "entry" : "entries")} added");
             }
         }
 
         await AddLateEntriesAsync();
         // The scores as they are now go first, with the board through the starting cursor.
-        var uploaded = (await queue.ScoresAsync(null, token, sessionId))
-            .Where(pair => published.Contains(pair.Key))
-            .ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal);
+        foreach (var pair in await queue.ScoresAsync(null, token, sessionId))
+            if (published.Contains(pair.Key)) uploaded[pair.Key] = pair.Value;
         var board = await queue.LatestBoardAsync([1, 2, 3, 4], cursor, sessionId, uploaded, roster.Details, token);
         revision = await WriteScoresAsync(receipt, writer, revision, sessionId,
             uploaded.Select(pair => new ScoreChange(pair.Key, pair.Value)).ToArray(), null, null, board, token);

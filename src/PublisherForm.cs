@@ -290,8 +290,9 @@ internal sealed class PublisherForm : Form
     async Task ToggleLiveAsync()
     {
         // A second click while running only requests cancellation. The button stays disabled until
-        // the finally block below clears liveRun and refreshes the controls.
-        if (liveRun is not null) { liveRun.Cancel(); startLive.Enabled = false; liveStatus.Text = "Stopping…"; return; }
+        // the finally block below clears liveRun and refreshes the controls; Cancel comes last
+        // because that finally block may run inside it.
+        if (liveRun is not null) { startLive.Enabled = false; liveStatus.Text = "Stopping…"; liveRun.Cancel(); return; }
         if (client is null || meet.SelectedItem is not ProScoreMeet selected || receipt is null || sessions.SelectedItem is not SessionChoice choice) return;
         // liveRun is set before RefreshControls, so the meet, session and publish controls lock
         // for the whole run. The source is disposed only after the finally block has cleared

@@ -8,7 +8,7 @@ using TimeZoneConverter;
 namespace System
 {
     /// <summary>A calendar date without a time of day.</summary>
-    internal readonly struct DateOnly : IEquatable<DateOnly>, IComparable<DateOnly>
+    internal readonly struct DateOnly : IEquatable<DateOnly>
     {
         private readonly DateTime value;
 
@@ -36,15 +36,11 @@ namespace System
 
         public string ToString(string format, IFormatProvider? provider) => value.ToString(format, provider);
 
-        public override string ToString() => value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-
         public bool Equals(DateOnly other) => value == other.value;
 
         public override bool Equals(object? obj) => obj is DateOnly other && Equals(other);
 
         public override int GetHashCode() => value.GetHashCode();
-
-        public int CompareTo(DateOnly other) => value.CompareTo(other.value);
 
         public static bool operator ==(DateOnly left, DateOnly right) => left.Equals(right);
 

@@ -202,7 +202,7 @@ app.MapGet("/{year:int}/{slug}", (int year, string slug) =>
             meet = meet.Info,
             sessions = new JsonArray([.. meet.Sessions.Select(s => s.DeepClone())]),
             gymnasts = new JsonArray([.. meet.Gymnasts.Select(g => g.DeepClone())]),
-            board = meet.Board,
+            board = meet.Board.DeepClone(),
             revision = meet.Revision,
         });
     }
